@@ -10,6 +10,7 @@ namespace CAPanelUninstall
         [CustomAction]
         public static ActionResult PanelUninstall(Session session)
         {
+            RegistryKey regKey = null;
             // Every failure, including a failed process start, is logged and reported as Failure
             // rather than thrown to the installer.
             try
@@ -24,7 +25,7 @@ namespace CAPanelUninstall
 
                 session.Log(@"Looking for the ""HKLM\{0}"" key", RegKeyPath);
 
-                RegistryKey regKey = Registry.LocalMachine.OpenSubKey(RegKeyPath);
+                regKey = Registry.LocalMachine.OpenSubKey(RegKeyPath);
                 if (regKey == null)
                 {
                     throw new Exception(string.Format(@"Failed to open registry key ""{0}""", RegKeyPath));
@@ -99,6 +100,10 @@ namespace CAPanelUninstall
             }
             finally
             {
+                if (regKey != null)
+                {
+                    regKey.Close();
+                }
                 session.Log("End PanelUninstall custom action");
             }
         }
