@@ -18,14 +18,14 @@ namespace CAPanelUninstall
                 session.Log("Begin PanelUninstall custom action");
 
 #warning "This code uses a hardcoded AppId GUID. Whenever you change the AppId in Inno Setup, you must also change this code here."
-                // The Wow6432Node path is read from the key view this process opens, with no
-                // explicit 32- or 64-bit view requested.
-                const string RegKeyPath = @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{207CA655-D7B5-4F39-9022-886F13F35796}_is1";
+                // Read from the 32-bit view, which is Wow6432Node on a 64-bit OS and the only view
+                // on a 32-bit one.
+                const string RegKeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{207CA655-D7B5-4F39-9022-886F13F35796}_is1";
                 const string RegValueName = "QuietUninstallString";
 
                 session.Log(@"Looking for the ""HKLM\{0}"" key", RegKeyPath);
 
-                regKey = Registry.LocalMachine.OpenSubKey(RegKeyPath);
+                regKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(RegKeyPath);
                 if (regKey == null)
                 {
                     throw new Exception(string.Format(@"Failed to open registry key ""{0}""", RegKeyPath));

@@ -8,7 +8,7 @@ namespace CAPanelUninstall
 {
     public class CustomActionsTests
     {
-        const string RegKeyPath = @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{207CA655-D7B5-4F39-9022-886F13F35796}_is1";
+        const string RegKeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{207CA655-D7B5-4F39-9022-886F13F35796}_is1";
 
         static CustomActionsTests()
         {
