@@ -76,7 +76,7 @@ namespace CAPanelUninstall
                 session.Log("Starting Control Panel uninstaller");
 
                 // https://bitbucket.org/jrsoftware/issrc/issues/201/option-to-ignore-return-value-in
-                Process process = new System.Diagnostics.Process();
+                Process process = new Process();
                 // UseShellExecute must be false for the path to be started directly, without shell
                 // file association lookup.
                 process.StartInfo.UseShellExecute = false;
